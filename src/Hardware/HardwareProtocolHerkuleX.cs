@@ -2,7 +2,6 @@ using Hardware;
 using DataTypes;
 using System;
 using System.IO.Ports;
-using LBIndustrialCtrls;
 using System.Windows.Forms;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
