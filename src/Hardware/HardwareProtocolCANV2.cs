@@ -130,7 +130,7 @@ namespace Hardware
                         log.InfoFormat("Stator Index Calibration search motion started {0}", Val);
                     if (Index == 0xA2)
                         log.InfoFormat("Stator Index Calibration value found {0}", Val);
-                    if (Index == 0xA2)
+                    if (Index == 0xA3)
                         log.InfoFormat("Stator Index Calibration finished {0}", Val);
 
                     if (Index == 0xAFE4)
@@ -616,6 +616,16 @@ namespace Hardware
                 return;
 
             if (flagStopTransmission) return;
+
+            // calls per second, taken about once a second
+            freqCnt++;
+            nowtime = DateTime.Now;
+            if ((nowtime - lasttime).TotalSeconds >= 1.0)
+            {
+                frequency = freqCnt / (nowtime - lasttime).TotalSeconds;
+                freqCnt = 0;
+                lasttime = nowtime;
+            }
 
             double[] jointVelocities = new double[nrOfJoints];
             for (int i = 0; i < nrOfJoints; i++)
