@@ -15,6 +15,8 @@ namespace ModuleControl
         [STAThread]
         static void Main()
         {
+            // All log lines go to the console.
+            log4net.Config.BasicConfigurator.Configure();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Blocks on the message loop until the form closes, which ends the program.
