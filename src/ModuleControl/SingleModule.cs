@@ -142,7 +142,10 @@ namespace ModuleControl
         internal void timer_Tick(object sender, EventArgs e)
         {
             if (!robot.GetConnectionStatus())
+            {
+                labelStatus.Text = "Status: not connected";
                 return;
+            }
 
             if (radioButtonSinus.Checked)
             {

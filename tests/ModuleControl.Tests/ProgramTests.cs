@@ -71,6 +71,10 @@ namespace ModuleControl.Tests
             Assert.Equal("Position: 0.00 deg", form.labelPosition.Text);
             Assert.Equal("Status:  - motor not enabled", form.labelStatus.Text);
 
+            form.buttonDisconnect.PerformClick();
+            Cycle(form, 1);
+            Assert.Equal("Status: not connected", form.labelStatus.Text);
+            form.buttonConnect.PerformClick();
             form.Close();
             Assert.False(form.robot.GetConnectionStatus());
         }
