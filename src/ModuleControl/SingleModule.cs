@@ -65,7 +65,15 @@ namespace ModuleControl
 
         private void buttonConnect_Click(object sender, EventArgs e)
         {
-            robot.Connect();
+            // After a failed read of the settings file the CAN protocol has no adapter to connect.
+            try
+            {
+                robot.Connect();
+            }
+            catch (Exception ex)
+            {
+                log.ErrorFormat("Could not connect: {0}", ex.Message);
+            }
         }
 
         private void buttonDisconnect_Click(object sender, EventArgs e)
