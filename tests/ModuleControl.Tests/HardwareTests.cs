@@ -313,11 +313,8 @@ namespace ModuleControl.Tests
             bridge.Start();
 
             HardwareProtocolCANV2 protocol = new HardwareProtocolCANV2();
-            protocol.Init("test", "CPRCANV2", TestFiles.Settings("CRI"));
             protocol.myEncCalibCallback = delegate (bool flag, int enc1, int enc2) { };
-            protocol.SetInterfaceCRI();
-            ((HardwareInterfaceCRI)HardwareProtocolCANV2.hwInterface).port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            protocol.Connect();
+            CriPeer.ConnectCri(protocol, listener);
             Assert.True(protocol.GetConnectionStatus());
             protocol.ResetError();
             protocol.EnableMotor(true);

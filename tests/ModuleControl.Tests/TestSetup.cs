@@ -68,14 +68,23 @@ namespace ModuleControl.Tests
         public CriPeer()
         {
             listener.Start();
-            protocol.Init("test", "CPRCANV2", TestFiles.Settings("CRI"));
             protocol.myEncCalibCallback = delegate (bool flag, int e1, int e2) { enc1 = e1; enc2 = e2; };
-            protocol.SetInterfaceCRI();
-            ((HardwareInterfaceCRI)HardwareProtocolCANV2.hwInterface).port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            protocol.Connect();
+            ConnectCri(protocol, listener);
             client = listener.AcceptTcpClient();
             client.ReceiveTimeout = 3000;
             stream = client.GetStream();
+        }
+
+        /// <summary>
+        /// Connects the protocol through HardwareInterfaceCRI to the listener's port, as a program
+        /// that uses the CRI interface would.
+        /// </summary>
+        public static void ConnectCri(HardwareProtocolCANV2 protocol, TcpListener listener)
+        {
+            protocol.Init("test", "CPRCANV2", TestFiles.Settings("CRI"));
+            protocol.SetInterfaceCRI();
+            ((HardwareInterfaceCRI)HardwareProtocolCANV2.hwInterface).port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            protocol.Connect();
         }
 
         /// <summary>
