@@ -16,6 +16,8 @@ namespace ModuleControl.Tests
             protocol.Init("test", "CPRCANV2", TestFiles.Settings("PCANUSB"));
             protocol.myEncCalibCallback = delegate (bool flag, int enc1, int enc2) { };
             protocol.Connect();
+            // gives the adapter's reading thread time to start
+            Thread.Sleep(100);
             return protocol;
         }
 
@@ -40,6 +42,7 @@ namespace ModuleControl.Tests
             double[] values = new double[1];
             protocol.SetJoints(SetPoint(3.0));
             Thread.Sleep(20);
+            protocol.SetJoints(SetPoint(3.0));
             Assert.Equal("Status:  - motor not enabled", protocol.GetError());
 
             protocol.ResetError();

@@ -52,7 +52,7 @@ namespace ModuleControl.Tests
             Assert.Equal(50, form.timer.Interval);
 
             form.buttonConnect.PerformClick();
-            Cycle(form, 1);
+            Cycle(form, 2);
             Assert.Equal("Status:  - motor not enabled", form.labelStatus.Text);
             form.buttonReset.PerformClick();
             form.buttonEnable.PerformClick();
