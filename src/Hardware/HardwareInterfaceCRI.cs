@@ -27,6 +27,7 @@ namespace Hardware
             try
             {
                 client = new TcpClient(host, port);
+                client.NoDelay = true;
                 stream = client.GetStream();
                 state = "ok";
                 connected = true;

@@ -28,6 +28,7 @@ namespace CriBridge
             {
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
+                    client.NoDelay = true;
                     NetworkStream stream = client.GetStream();
                     SimulatedJointModule module = new SimulatedJointModule(delegate (int id, byte[] data)
                     {

@@ -330,6 +330,14 @@ namespace ModuleControl.Tests
             protocol.GetJoints(ref values);
             Assert.Equal(-4.5, values[0], 6);
             Assert.Equal("Status: no error", protocol.GetError());
+
+            // a read that follows a frame with no answer still gets its answer in time
+            double p = 0, integral = 0, d = 0, antiWindUp = 0;
+            for (int i = 0; i < 5; i++)
+            {
+                protocol.SetTransmitValue(1);
+                Assert.True(protocol.GetConfigurationPosCtrl(0, ref p, ref integral, ref d, ref antiWindUp));
+            }
             protocol.Disconnect();
             Assert.False(protocol.GetConnectionStatus());
         }
