@@ -325,6 +325,10 @@ namespace Hardware
         {
             this.ResetJoints();
             flagAllMotorsEnabled = false;
+            if (flagAbsEncLog)
+            {
+                absEncValues = new StreamWriter("AbsEncValues.txt");
+            }
             hwInterface.Connect();
         }
 

@@ -307,6 +307,19 @@ namespace ModuleControl.Tests
         }
 
         [Fact]
+        public void AbsoluteEncoderValuesAreLoggedEveryFewCycles()
+        {
+            File.Delete("AbsEncValues.txt");
+            using (CriPeer peer = new CriPeer(true))
+            {
+                peer.Send(20, 0, 0, 1, 0, 0, 0, 2, 0);
+                for (int i = 0; i < 21; i++)
+                    peer.protocol.SetJoints(SetPoint(0));
+            }
+            Assert.Equal(new[] { "256 512" }, File.ReadAllLines("AbsEncValues.txt"));
+        }
+
+        [Fact]
         public void PositionCycleOverCriBridgeStandIn()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);

@@ -65,9 +65,10 @@ namespace ModuleControl.Tests
         private TcpClient client;
         private NetworkStream stream;
 
-        public CriPeer()
+        public CriPeer(bool flagAbsEncLog = false)
         {
             listener.Start();
+            protocol.flagAbsEncLog = flagAbsEncLog;
             protocol.myEncCalibCallback = delegate (bool flag, int e1, int e2) { enc1 = e1; enc2 = e2; };
             ConnectCri(protocol, listener);
             client = listener.AcceptTcpClient();
