@@ -71,9 +71,10 @@ namespace DataTypes
         }
 
         /// <summary>
-        /// Only the 3x3 block and the translation column are written here, using degrees for abc.
+        /// Starts from the identity and writes the 3x3 block and the translation column, using
+        /// degrees for abc.
         /// </summary>
-        public Matrix44(Vector3 xyz, Vector3 abc)
+        public Matrix44(Vector3 xyz, Vector3 abc) : this()
         {
             SetRotationABCDeg(abc);
             SetColumnVector(3, xyz);
@@ -182,8 +183,8 @@ namespace DataTypes
 
 
         /// <summary>
-        /// Each entry sums b's row i times a's column j, so the result equals b times a in
-        /// conventional row-by-column notation; for example rotZ *= rotY stores rotY times rotZ.
+        /// Each entry sums a's row i times b's column j, so the result equals a times b in
+        /// conventional row-by-column notation; for example rotZ *= rotY stores rotZ times rotY.
         /// </summary>
         public static Matrix44 operator *(Matrix44 a, Matrix44 b)
         {
@@ -198,7 +199,7 @@ namespace DataTypes
                     for (int k = 0; k < 4; k++)
                     {
                         // All 16 entries, including row 3, take part in the sum.
-                        sum = sum + a[k, j] * b[i, k];
+                        sum = sum + a[i, k] * b[k, j];
                     }
                     c[i, j] = sum;
                 }
@@ -409,8 +410,8 @@ namespace DataTypes
             Matrix44 rotX = new Matrix44();
             rotZ.SetRotationDeg("z", a);
             rotY.SetRotationDeg("y", b);
-            // The operator's order applies: this stores rotY times rotZ, and the next step puts
-            // rotX in front of that.
+            // The operator's order applies: this stores rotZ times rotY, and the next step puts
+            // rotX behind that, as ABCToMatrix does.
             rotZ *= rotY;
             rotX.SetRotationDeg("x", c);
             rotZ *= rotX;

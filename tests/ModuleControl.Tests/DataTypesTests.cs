@@ -60,14 +60,20 @@ namespace ModuleControl.Tests
             singular[0, 0] = 0;
             Assert.Throws<Exception>(() => Matrix44.inverse(singular));
 
-            // a * b multiplies b by a in row-by-column notation
+            // a * b multiplies a by b in row-by-column notation, the order ABCToMatrix uses
             Matrix44 rotX = new Matrix44();
             rotX.SetRotationDeg("x", 90);
             Matrix44 zx = rotZ * rotX;
-            Assert.Equal(1, zx[2, 0], 5);
+            Assert.Equal(1, zx[0, 2], 5);
             Matrix44 sum = new Matrix44();
             sum.SetRotationABCDeg(90, 0, 90);
             AssertMatrix(zx, sum);
+            Matrix44 posed = new Matrix44(new Vector3(1, 2, 3), new Vector3(30, 20, 10));
+            posed.MatrixToABC(ref a, ref b, ref c);
+            Assert.Equal(30, a, 3);
+            Assert.Equal(20, b, 3);
+            Assert.Equal(10, c, 3);
+            AssertMatrix(new Matrix44(), Matrix44.inverse(posed) * posed);
 
             Matrix44 t = new Matrix44(pose);
             t.transpose();
