@@ -27,6 +27,8 @@ namespace Hardware
         string lastStatus;
 
         SerialPort port;
+        string comPort = "COM38";
+        int baudRate = 57600;
         bool connected;
         int length;
         int id;
@@ -57,10 +59,10 @@ namespace Hardware
             joints = new jointData[1];
 
             // Read the whole file
-
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(filename);
+                reader = new XmlTextReader(filename);
                 reader.MoveToContent();
                 while (reader.Read())
                 {
@@ -70,8 +72,8 @@ namespace Hardware
                         {
                             if (communication == "HerkuleX")
                             {
-                                reader.GetAttribute("ComPort");
-                                int.Parse(reader.GetAttribute("BaudRate"));
+                                comPort = reader.GetAttribute("ComPort") ?? comPort;
+                                baudRate = int.Parse(reader.GetAttribute("BaudRate"));
                             }
 
                         }
@@ -107,6 +109,7 @@ namespace Hardware
             }
             catch (Exception e)
             {
+                if (reader != null) reader.Close();
                 log.ErrorFormat("Could not read robot ini file - using standard values ({0})", e.Message);
             }
         }
@@ -115,8 +118,6 @@ namespace Hardware
         public override void Connect()
         {
             flagAllMotorsEnabled = false;
-            string comPort = "COM38";
-            int baudRate = 57600;
 
 
             try
@@ -182,7 +183,7 @@ namespace Hardware
             {
                 byte[] data = { 0xff, 0xff, 0xB, 0xfd, 0x3, 0xc6, 0x38, 0x30, 0x2, 0x00, 0x00 };
                 //clear errors:
-                data[3] = 0x50;
+                data[3] = joints[i].messageID;
                 GenCheckSum(ref data);
                 port.Write(data, 0, (int)11);
                 log.InfoFormat("Clear");
@@ -218,6 +219,7 @@ namespace Hardware
                     GenCheckSum(ref dataTorqOn);
                     port.Write(dataTorqOn, 0, 10);
                     flagAllMotorsEnabled = true;
+                    joints[i].motorEnabled = 1;
                     wait(2);
                 }
                 log.Info("Torque On");
@@ -228,6 +230,12 @@ namespace Hardware
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
+                    byte[] dataTorqOff = { 0xff, 0xff, 0xa, 0x80, 0x03, 0xa0, 0x5e, 0x34, 0x01, 0x00 };
+                    dataTorqOff[3] = joints[i].messageID;
+                    GenCheckSum(ref dataTorqOff);
+                    port.Write(dataTorqOff, 0, 10);
+                    flagAllMotorsEnabled = false;
+                    joints[i].motorEnabled = 0;
                     id = joints[i].messageID;
                     wait(2);
 

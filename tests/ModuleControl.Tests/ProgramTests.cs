@@ -12,8 +12,7 @@ namespace ModuleControl.Tests
         /// <summary>
         /// Lays a copy of the shipped settings file where IniFileSingleton looks for it, three
         /// folders above the current directory, in a temporary folder, and reads it into the
-        /// settings: no test reaches the failed-read dialog or writes the shipped file. A protocol
-        /// whose Init fails leaves the file open, so such a test takes a folder of its own.
+        /// settings: no test reaches the failed-read dialog or writes the shipped file.
         /// </summary>
         private static void PrepareSettings(string folder = "ModuleControlTestsProgram")
         {
@@ -178,11 +177,16 @@ namespace ModuleControl.Tests
         {
             PrepareSettings("ModuleControlTestsHerkuleX");
             IniFileSingleton.Instance.protocol = "HerkuleX";
+            // the port the settings name is the one opened: /dev/null is no serial port
+            string file = IniFileSingleton.Instance.filename;
+            File.WriteAllText(file, File.ReadAllText(file).Replace("Type=\"PCANUSB\">", "Type=\"PCANUSB\" ComPort=\"/dev/null\" BaudRate=\"57600\">"));
+            TestFiles.Log.Clear();
             SingleModule form = new SingleModule();
             form.Show();
             Assert.IsType<HardwareProtocolHerkuleX>(form.robot);
             form.buttonConnect.PerformClick();
             Assert.False(form.robot.GetConnectionStatus());
+            Assert.True(TestFiles.Logged("Inappropriate ioctl for device"));
             form.buttonReset.PerformClick();
             form.timer_Tick(null, EventArgs.Empty);
             Assert.Equal("Status: not connected", form.labelStatus.Text);
