@@ -78,7 +78,7 @@ namespace Hardware
             }
 
             inputFilter = new DataTypes.FilterAverage[10];
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < 10; i++)
             {
                 inputFilter[i] = new DataTypes.FilterAverage(10);
             }
@@ -217,9 +217,10 @@ namespace Hardware
             string strAux = "PCANUSB";
 
             // read robot paramaters
+            XmlTextReader reader = null;
             try
             {
-                XmlTextReader reader = new XmlTextReader(filename);
+                reader = new XmlTextReader(filename);
                 reader.XmlResolver = null;
                 reader.MoveToContent();
 
@@ -286,6 +287,7 @@ namespace Hardware
             catch (Exception e)
             {
                 // error loading ini file, take standard values
+                if (reader != null) reader.Close();
                 log.ErrorFormat("Could not read robot ini file for CAN Protocol - using standard values ({0})", e.Message);
             }
         }
@@ -372,7 +374,7 @@ namespace Hardware
         {
             byte[] data = new byte[8];
             long result = 0;
-            int id = joints[0].messageID;
+            int id = joints[joint].messageID;
             data[0] = 0x90;
             if (size == 2) data[1] = 0x20;
             if (size == 4) data[1] = 0x30;
@@ -403,7 +405,7 @@ namespace Hardware
 
         public override long ReadFWParameter(int joint, uint Index, uint SubIndex)
         {
-            int id = joints[0].messageID;
+            int id = joints[joint].messageID;
             byte[] data = new byte[8];
             data[0] = 0x96;
             data[1] = (byte)Index;
@@ -419,7 +421,7 @@ namespace Hardware
 
         public override void WriteFWParameter(int joint, int address, int size, long value)
         {
-            int id = joints[0].messageID;
+            int id = joints[joint].messageID;
             byte[] data = new byte[8];
             UnlockEEPROM(joint);
             data[0] = 0x92;
@@ -439,7 +441,7 @@ namespace Hardware
 
         public override void WriteFWParameter(int joint, uint Index, uint SubIndex, long value)
         {
-            int id = joints[0].messageID;
+            int id = joints[joint].messageID;
             byte[] data = new byte[8];
             UnlockEEPROM(joint);
             data[0] = 0x94;
@@ -535,7 +537,13 @@ namespace Hardware
             {
                 tempError = "no error";
                 tempShortError = "No Error";
-                flagAllMotorsEnabled = true;
+            }
+
+            // Set points go out only while every joint reports no error.
+            flagAllMotorsEnabled = true;
+            for (int i = 0; i < nrOfJoints; i++)
+            {
+                if (joints[i].errorCode != 0) flagAllMotorsEnabled = false;
             }
 
             longStatus = tempError;
@@ -1825,9 +1833,9 @@ namespace Hardware
 
         public override void SetAllData(string file)
         {
-            StreamReader sr;
+            StreamReader sr = null;
 
-            string line = ""; double[,] p = new double[4, 12];
+            string line = ""; double[,] p = new double[Math.Max(4, nrOfJoints), 12];
             int j = 0;
             double val = 0;
 
@@ -1838,7 +1846,7 @@ namespace Hardware
                 line = sr.ReadLine();
                 while (line != null)
                 {
-                    if (line[0] == ';')
+                    if (line.Length == 0 || line[0] == ';')
                     {
                         line = sr.ReadLine();
                         continue;
@@ -1870,6 +1878,8 @@ namespace Hardware
             }
             catch (Exception error)
             {
+                if (sr != null) sr.Close();
+                log.ErrorFormat("Could not read parameter file {0} ({1})", file, error.Message);
                 return;
             }
 

@@ -200,6 +200,14 @@ namespace ModuleControl.Tests
                 int a = 0;
                 Assert.False(peer.protocol.GetConfiguration(0, ref a, ref a, ref a, ref a, ref a));
             }
+
+            // firmware parameters are read from the joint asked for
+            using (CriPeer two = new CriPeer(false, 2))
+            {
+                two.Send(33, 0x96, 1, 2, 0, 0, 1, 5);
+                Assert.Equal(261, two.protocol.ReadFWParameter(1, 1u, 2u));
+                AssertFrame(two.Read(), 32, 0x96, 1, 2);
+            }
         }
 
         [Fact]
@@ -222,7 +230,7 @@ namespace ModuleControl.Tests
                 AssertFrame(peer.Read(), 16, 2, 65, 0x13, 0x88);
 
                 string file = Path.Combine(Path.GetTempPath(), "ModuleControlTestsParameters.txt");
-                File.WriteAllText(file, "; joint parameter value\n0 MissedCom 100\n0 PosP 2\n0 VelAWU 7\n");
+                File.WriteAllText(file, "; joint parameter value\n0 MissedCom 100\n\n0 PosP 2\n0 VelAWU 7\n");
                 protocol.SetAllData(file);
                 byte[][] expected =
                 {
@@ -240,6 +248,22 @@ namespace ModuleControl.Tests
                 protocol.SetConfiguration(0, 2, 500);
                 AssertFrame(peer.Read(), 32, 1, 0xCD);
                 AssertFrame(peer.Read(), 32, 2, 49, 0x01, 0xF4);
+            }
+
+            // firmware parameters go to the joint asked for; a robot of five joints gets the file
+            using (CriPeer five = new CriPeer(false, 5))
+            {
+                five.protocol.WriteFWParameter(1, 0x10, 4, 7);
+                AssertFrame(five.Read(), 32, 1, 0xCD);
+                AssertFrame(five.Read(), 32, 0x92, 0x30, 0, 0x10, 0, 0, 0, 7);
+
+                string file = Path.Combine(Path.GetTempPath(), "ModuleControlTestsParameters5.txt");
+                File.WriteAllText(file, "4 PosP 2\n");
+                five.protocol.SetAllData(file);
+                for (int i = 0; i < 4 * 24 + 8; i++)
+                    five.Read();
+                AssertFrame(five.Read(), 80, 1, 0xCD);
+                AssertFrame(five.Read(), 80, 2, 64, 0x07, 0xD0);
             }
         }
 
@@ -279,6 +303,18 @@ namespace ModuleControl.Tests
                 peer.CloseConnection();
                 protocol.SetJoints(SetPoint(0));
                 Assert.Equal("Status:  - bus dead", protocol.GetError());
+            }
+
+            // one joint without error while another reports one: both hold their positions
+            using (CriPeer two = new CriPeer(false, 2))
+            {
+                two.Send(17, 0);
+                two.Send(33, 0x04);
+                two.protocol.SetJoints(SetPoint(3.0));
+                two.Read();
+                two.Read();
+                two.protocol.SetJoints(SetPoint(3.0));
+                AssertFrame(two.Read(), 16, 0x14, 100, 0, 0, 0, 0);
             }
         }
 

@@ -14,13 +14,16 @@ namespace ModuleControl.Tests
     internal static class TestFiles
     {
         /// <summary>
-        /// A robot ini file in the layout IniFileSingleton writes, for one joint with ID 16.
+        /// A robot ini file in the layout IniFileSingleton writes, for joints with IDs 16, 32, 48...
         /// </summary>
-        public static string Settings(string type)
+        public static string Settings(string type, int nrOfJoints = 1)
         {
-            string path = Path.Combine(Path.GetTempPath(), "ModuleControlTests" + type + ".xml");
+            string path = Path.Combine(Path.GetTempPath(), "ModuleControlTests" + type + nrOfJoints + ".xml");
+            string joints = "";
+            for (int i = 0; i < nrOfJoints; i++)
+                joints += "   <Joint" + i + " ID=\"" + (16 * (i + 1)) + "\" GearScale=\"1000\" GearZero=\"0\"/>\n";
             File.WriteAllText(path, "<IniFile>\n<BusConfiguration Protocol=\"CPRCANV2\" CycleTimeMS=\"50\" Type=\"" + type + "\">\n"
-                + "   <Joints NrOfJoints=\"1\"/>\n   <Joint0 ID=\"16\" GearScale=\"1000\" GearZero=\"0\"/>\n</BusConfiguration>\n</IniFile>\n");
+                + "   <Joints NrOfJoints=\"" + nrOfJoints + "\"/>\n" + joints + "</BusConfiguration>\n</IniFile>\n");
             return path;
         }
 
@@ -65,12 +68,12 @@ namespace ModuleControl.Tests
         private TcpClient client;
         private NetworkStream stream;
 
-        public CriPeer(bool flagAbsEncLog = false)
+        public CriPeer(bool flagAbsEncLog = false, int nrOfJoints = 1)
         {
             listener.Start();
             protocol.flagAbsEncLog = flagAbsEncLog;
             protocol.myEncCalibCallback = delegate (bool flag, int e1, int e2) { enc1 = e1; enc2 = e2; };
-            ConnectCri(protocol, listener);
+            ConnectCri(protocol, listener, nrOfJoints);
             client = listener.AcceptTcpClient();
             client.ReceiveTimeout = 3000;
             stream = client.GetStream();
@@ -80,9 +83,9 @@ namespace ModuleControl.Tests
         /// Connects the protocol through HardwareInterfaceCRI to the listener's port, as a program
         /// that uses the CRI interface would.
         /// </summary>
-        public static void ConnectCri(HardwareProtocolCANV2 protocol, TcpListener listener)
+        public static void ConnectCri(HardwareProtocolCANV2 protocol, TcpListener listener, int nrOfJoints = 1)
         {
-            protocol.Init("test", "CPRCANV2", TestFiles.Settings("CRI"));
+            protocol.Init("test", "CPRCANV2", TestFiles.Settings("CRI", nrOfJoints));
             protocol.SetInterfaceCRI();
             ((HardwareInterfaceCRI)HardwareProtocolCANV2.hwInterface).port = ((IPEndPoint)listener.LocalEndpoint).Port;
             protocol.Connect();
