@@ -282,7 +282,7 @@ namespace Hardware
                     SetInterfacePeakCAN();
                 }
 
-                log.InfoFormat("Robot ini file for CANV2 read", new object[0]);
+                log.Info("Robot ini file for CANV2 read");
             }
             catch (Exception e)
             {
@@ -505,7 +505,7 @@ namespace Hardware
             tempError = "Status: " + tempError;
 
             if (!tempError.Equals(lastStatus))
-                log.InfoFormat(tempError, new object[0]);
+                log.Info(tempError);
 
             lastStatus = tempError;
             ec = tempError;
@@ -613,13 +613,13 @@ namespace Hardware
 
         private void DumpCANMessages(int j)
         {
-            log.DebugFormat("");
+            log.Debug("");
             log.DebugFormat("------------- A{0} ----- cnt at {1} {2} ----------------", j, dumpOutCnt, dumpInCnt);
             for (int i = 0; i < 30; i++)
             {
                 log.DebugFormat("{0}  --  {1}", dumpOut[i], dumpIn[i]);
             }
-            log.DebugFormat("");
+            log.Debug("");
         }
 
         public override void SetJoints(RobotState rs)
@@ -1437,7 +1437,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("Referencing started...", new object[0]);
+            log.Info("Referencing started...");
         }
 
         public override void AlignRotor(int joint)
@@ -1466,7 +1466,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("AlignRotor started...", new object[0]);
+            log.Info("AlignRotor started...");
         }
 
         public override void StartStandAloneMotion(double pos1, double pos2, double speed, double acc)
@@ -1527,7 +1527,7 @@ namespace Hardware
             length = 3;
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
-            log.InfoFormat("StandAlone started...", new object[0]);
+            log.Info("StandAlone started...");
         }
 
         public override void StopStandAloneMotion()
@@ -1542,7 +1542,7 @@ namespace Hardware
             length = 3;
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
-            log.InfoFormat("StandAlone stopped...", new object[0]);
+            log.Info("StandAlone stopped...");
         }
 
         public override void CalibrateStator(int joint)
@@ -1568,7 +1568,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("CalibStator started...", new object[0]);
+            log.Info("CalibStator started...");
         }
 
         public override void CalibrateEncoder(int joint)
@@ -1594,7 +1594,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("CalibrateEncoder started...", new object[0]);
+            log.Info("CalibrateEncoder started...");
         }
 
         public override void RequestMemoryUpdate(int joint)
@@ -1620,7 +1620,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("RequestMemoryUpdate started...", new object[0]);
+            log.Info("RequestMemoryUpdate started...");
         }
 
         public override void RestartMotorController(int joint)
@@ -1644,7 +1644,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
             wait(10);
             hwInterface.WriteCAN(id, data, length, false);
-            log.InfoFormat("RestartMotorController started...", new object[0]);
+            log.Info("RestartMotorController started...");
         }
 
         public override void SetToZeroPos(int joint)
@@ -1993,7 +1993,7 @@ namespace Hardware
             hwInterface.WriteCAN(id, data, length, false);
 
             str += value.ToString();
-            log.InfoFormat(str, new object[0]);
+            log.Info(str);
         }
 
         public override void SetConfiguration(int joint, int which, double value)
@@ -2013,7 +2013,7 @@ namespace Hardware
             {
                 case 40:
                     data[1] = 64;
-                    if (value < 0 || value > 50) { log.ErrorFormat("Invalid parameter: 0.0 > P > 50.0", new object[0]); return; }
+                    if (value < 0 || value > 50) { log.Error("Invalid parameter: 0.0 > P > 50.0"); return; }
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2021,7 +2021,7 @@ namespace Hardware
                     break;
                 case 41:
                     data[1] = 65;
-                    if (value < 0 || value > 5) { log.ErrorFormat("Invalid parameter: 0.0 > I > 5.0", new object[0]); return; }
+                    if (value < 0 || value > 5) { log.Error("Invalid parameter: 0.0 > I > 5.0"); return; }
                     value2 = (int)(value * 10000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2029,7 +2029,7 @@ namespace Hardware
                     break;
                 case 42:
                     data[1] = 66;
-                    if (value < 0 || value > 50) { log.ErrorFormat("Invalid parameter: 0.0 > D > 50.0", new object[0]); return; }
+                    if (value < 0 || value > 50) { log.Error("Invalid parameter: 0.0 > D > 50.0"); return; }
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2037,7 +2037,7 @@ namespace Hardware
                     break;
                 case 43:
                     data[1] = 67;
-                    if (value < 0 || value > 255) { log.ErrorFormat("Invalid parameter: 0.0 > AWU > 255.0", new object[0]); return; }
+                    if (value < 0 || value > 255) { log.Error("Invalid parameter: 0.0 > AWU > 255.0"); return; }
                     value2 = (int)value;
                     data[2] = (byte)(value2);
                     str = "PosCtrl AntiWindUp set to " + value2.ToString(); ;
@@ -2045,7 +2045,7 @@ namespace Hardware
 
                 case 44:
                     data[1] = 68;
-                    if (value < 0 || value > 50) { log.ErrorFormat("Invalid parameter: 0.0 > P > 50.0", new object[0]); return; }
+                    if (value < 0 || value > 50) { log.Error("Invalid parameter: 0.0 > P > 50.0"); return; }
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2053,7 +2053,7 @@ namespace Hardware
                     break;
                 case 45:
                     data[1] = 69;
-                    if (value < 0 || value > 5) { log.ErrorFormat("Invalid parameter: 0.0 > I > 5.0", new object[0]); return; }
+                    if (value < 0 || value > 5) { log.Error("Invalid parameter: 0.0 > I > 5.0"); return; }
                     value2 = (int)(value * 10000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2061,7 +2061,7 @@ namespace Hardware
                     break;
                 case 46:
                     data[1] = 70;
-                    if (value < 0 || value > 50) { log.ErrorFormat("Invalid parameter: 0.0 > D > 50.0", new object[0]); return; }
+                    if (value < 0 || value > 50) { log.Error("Invalid parameter: 0.0 > D > 50.0"); return; }
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
@@ -2069,7 +2069,7 @@ namespace Hardware
                     break;
                 case 47:
                     data[1] = 71;
-                    if (value < 0 || value > 255) { log.ErrorFormat("Invalid parameter: 0.0 > AWU > 255.0", new object[0]); return; }
+                    if (value < 0 || value > 255) { log.Error("Invalid parameter: 0.0 > AWU > 255.0"); return; }
                     value2 = (int)value;
                     data[2] = (byte)(value2);
                     str = "VelCtrl AntiWindUp set to " + value2.ToString(); ;
@@ -2085,7 +2085,7 @@ namespace Hardware
             length = 4;
             hwInterface.WriteCAN(id, data, length, false);
 
-            log.InfoFormat(str, new object[0]);
+            log.Info(str);
         }
 
         public override void SetAbsEncConfig(int joint, int flagEnable, int scale, int offset, int flagLog)
@@ -2178,7 +2178,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x62: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x62: wrong message ID or content in answer");
             }
             wait(100);
 
@@ -2198,7 +2198,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x67: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x67: wrong message ID or content in answer");
             }
             wait(100);
 
@@ -2218,7 +2218,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x55: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x55: wrong message ID or content in answer");
             }
             wait(100);
 
@@ -2247,7 +2247,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x63: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x63: wrong message ID or content in answer");
             }
             wait(100);
 
@@ -2276,7 +2276,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x64: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x64: wrong message ID or content in answer");
             }
             wait(100);
 
@@ -2305,7 +2305,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigStepper 0x65: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigStepper 0x65: wrong message ID or content in answer");
             }
 
             // ------------ Stepper Motor Registers
@@ -2331,7 +2331,7 @@ namespace Hardware
                 }
                 else
                 {
-                    log.ErrorFormat("GetConfigStepper 0x66: wrong message ID or content in answer", new object[0]);
+                    log.Error("GetConfigStepper 0x66: wrong message ID or content in answer");
                 }
             }
 
@@ -2640,7 +2640,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfig PosCtrl: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfig PosCtrl: wrong message ID or content in answer");
                 return false;
             }
         }
@@ -2670,7 +2670,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfig VelCtrl: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfig VelCtrl: wrong message ID or content in answer");
                 return false;
             }
         }
@@ -2701,7 +2701,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfiguration: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfiguration: wrong message ID or content in answer");
                 return false;
             }
         }
@@ -2729,7 +2729,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigurationTorque: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigurationTorque: wrong message ID or content in answer");
             }
 
             data[0] = 3;
@@ -2747,7 +2747,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigurationTorque: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigurationTorque: wrong message ID or content in answer");
             }
 
 
@@ -2766,7 +2766,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigurationTorque: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigurationTorque: wrong message ID or content in answer");
             }
 
 
@@ -2785,7 +2785,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetConfigTorque 0x55: wrong message ID or content in answer", new object[0]);
+                log.Error("GetConfigTorque 0x55: wrong message ID or content in answer");
             }
             return true;
         }
@@ -2824,7 +2824,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetWorkingHours: wrong message ID or content in answer", new object[0]);
+                log.Error("GetWorkingHours: wrong message ID or content in answer");
                 flagStopTransmission = false;
                 return false;
             }
@@ -2862,7 +2862,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("GetCalibData: wrong message ID or content in answer", new object[0]);
+                log.Error("GetCalibData: wrong message ID or content in answer");
                 flagStopTransmission = false;
                 return false;
             }
@@ -2911,7 +2911,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("Get AbsEnc Parameter: wrong message ID or content in answer", new object[0]);
+                log.Error("Get AbsEnc Parameter: wrong message ID or content in answer");
             }
 
             hwInterface.Flush();
@@ -2932,7 +2932,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("Get AbsEnc Parameter: wrong message ID or content in answer", new object[0]);
+                log.Error("Get AbsEnc Parameter: wrong message ID or content in answer");
             }
 
             hwInterface.Flush();
@@ -2955,7 +2955,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("Get AbsEnc Parameter: wrong message ID or content in answer", new object[0]);
+                log.Error("Get AbsEnc Parameter: wrong message ID or content in answer");
             }
             hwInterface.Flush();
             wait(100);
@@ -2975,7 +2975,7 @@ namespace Hardware
             }
             else
             {
-                log.ErrorFormat("Get AbsEnc Parameter: wrong message ID or content in answer", new object[0]);
+                log.Error("Get AbsEnc Parameter: wrong message ID or content in answer");
             }
 
             flagStopTransmission = false;

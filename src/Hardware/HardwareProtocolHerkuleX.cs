@@ -105,7 +105,7 @@ namespace Hardware
                     }
                 }
                 reader.Close();
-                log.InfoFormat("Robot ini file for HerkuleX read");
+                log.Info("Robot ini file for HerkuleX read");
             }
             catch (Exception e)
             {
@@ -186,7 +186,7 @@ namespace Hardware
                 data[3] = joints[i].messageID;
                 GenCheckSum(ref data);
                 port.Write(data, 0, (int)11);
-                log.InfoFormat("Clear");
+                log.Info("Clear");
                 data[0] = 0xff;
                 data[1] = 0xff;
                 data[2] = 0x0a;
