@@ -107,7 +107,7 @@ namespace DataTypes
             }
             set
             {
-                this.mat[(4 * i) + j] = (float)value;
+                this.mat[(4 * i) + j] = value;
             }
         }
 
@@ -700,7 +700,7 @@ namespace DataTypes
             // order; entry 15 is then forced to 1 whatever this[3, 3] holds.
             for (int row = 0; row < 4; ++row)
                 for (int col = 0; col < 4; ++col)
-                    retval[(4 * row) + col] = (float)this[col, row];
+                    retval[(4 * row) + col] = this[col, row];
             retval[15] = 1;
 
             return retval;

@@ -260,8 +260,7 @@ namespace Hardware
 
                             if (reader.Name == check)
                             {
-                                string counterStr = reader.GetAttribute("ID");
-                                joints[i].messageID = (byte)int.Parse(counterStr);
+                                joints[i].messageID = (byte)int.Parse(reader.GetAttribute("ID"));
                                 joints[i].GearScale = double.Parse(reader.GetAttribute("GearScale"));
                                 joints[i].GearZero = double.Parse(reader.GetAttribute("GearZero"));
                                 gearRatio[i] = (float)joints[i].GearScale;
@@ -309,8 +308,7 @@ namespace Hardware
         public void SetInterfacePeakCAN()
         {
             hwInterface = new HardwareInterfacePeakCAN();
-            HardwareInterface.ReceiveCallback myReceive = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
-            hwInterface.myReceiveCallback = myReceive;
+            hwInterface.myReceiveCallback = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
             cycleTimeInTics = 5L * cycleTime * 10000L;
         }
 
@@ -318,8 +316,7 @@ namespace Hardware
         public void SetInterfaceCRI()
         {
             hwInterface = new HardwareInterfaceCRI();
-            HardwareInterface.ReceiveCallback myReceive = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
-            hwInterface.myReceiveCallback = myReceive;
+            hwInterface.myReceiveCallback = new HardwareInterface.ReceiveCallback(CallbackDataReceived);
             cycleTimeInTics = 5L * cycleTime * 10000L;
         }
 
@@ -481,7 +478,7 @@ namespace Hardware
             if (hwInterface != null && hwInterface.connected)
             {
 
-                for (int i = 0; i < nrOfJoints - 0; i++)
+                for (int i = 0; i < nrOfJoints; i++)
                 {
                     total |= joints[i].errorCode;
                 }
@@ -728,7 +725,7 @@ namespace Hardware
                         if ((joints[i].divValue > 128) && (joints[i].divValue <= 256))
                             joints[i].divValue -= 256;
 
-                        joints[i].Position = (((posValue) - joints[i].GearZero) / (double)joints[i].GearScale);
+                        joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
                         joints[i].Current = (5.0 * velValue);
                         joints[i].Velocity = currValue;
                         joints[i].DIn = DIn;
@@ -892,11 +889,11 @@ namespace Hardware
                         currValue = (short)(data[5] * 256 + data[6]);
                         DIn = data[7]; // debug data output
 
-                        joints[i].divValue = (short)(data[6]);
+                        joints[i].divValue = data[6];
                         if ((joints[i].divValue > 128) && (joints[i].divValue <= 256))
                             joints[i].divValue -= 256;
 
-                        joints[i].Position = (((posValue) - joints[i].GearZero) / (double)joints[i].GearScale);
+                        joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
                         joints[i].Current = (currentScale * currValue);
                         joints[i].DIn = DIn;
                         if (DIn > 0x7f) joints[i].flagCalibRequest = true;
@@ -977,8 +974,6 @@ namespace Hardware
             {
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    double f = force[i];
-
                     id = joints[i].messageID;
 
                     data[0] = 0x30;
@@ -1019,9 +1014,6 @@ namespace Hardware
                 int lastLength = 0;
                 byte[] data = new byte[8];
                 hwInterface.GetLastMessage(joints[i].messageID + 3, ref data, ref lastLength, ref lastTime);
-
-                DateTime dt = DateTime.Now;
-                long now = dt.Ticks;
 
                 double scaling = 0.3125; //80.0/256.0;
                 double offset = -25.6;
@@ -1082,7 +1074,7 @@ namespace Hardware
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = jointVelocities[i]; ;
+                    a = jointVelocities[i];
                     if (a > 125)
                     {
                         a = 125;
@@ -1104,7 +1096,7 @@ namespace Hardware
 
                     data[0] = 0x15;
                     op = joints[i].SetPointVelocity;
-                    double sign = (double)Math.Sign(op);
+                    double sign = Math.Sign(op);
                     op = Math.Floor(Math.Abs(op));
                     op *= sign;
                     data[1] = (byte)(op + 128);
@@ -1144,7 +1136,7 @@ namespace Hardware
                         velValue = data[6];
                         DIn = data[7]; // debug data output
 
-                        joints[i].Position = (((posValue) - joints[i].GearZero) / (double)joints[i].GearScale);
+                        joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
                         joints[i].Current = (80 + 17 * velValue);
                         joints[i].Velocity = currValue;
                         posLast = joints[i].Position;
@@ -1223,7 +1215,7 @@ namespace Hardware
 
             try
             {
-                double a, op;
+                double a;
                 string OK;
 
                 for (int i = 0; i < nrOfJoints; i++)
@@ -1271,14 +1263,14 @@ namespace Hardware
                         }
 
                         posValue = data[1] * 256 * 65536 + data[2] * 65536 + data[3] * 256 + data[4];
-                        short curValue = 0; curValue = (short)(data[5] * 256 + data[6]);
+                        short curValue = (short)(data[5] * 256 + data[6]);
                         DIn = data[7]; // debug data output
 
                         joints[i].divValue = data[6];
                         if ((joints[i].divValue > 128) && (joints[i].divValue <= 256))
                             joints[i].divValue -= 256;
 
-                        joints[i].Position = (((posValue) - joints[i].GearZero) / (double)joints[i].GearScale);
+                        joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
                         joints[i].Current = (currentScale * curValue);
                         joints[i].DIn = DIn;
                         flagWroteErrorOnce = false;
@@ -1326,7 +1318,7 @@ namespace Hardware
 
             try
             {
-                double a, op;
+                double a;
                 string OK;
 
                 for (int i = 0; i < nrOfJoints; i++)
@@ -1374,10 +1366,10 @@ namespace Hardware
                         }
 
                         posValue = data[1] * 256 * 65536 + data[2] * 65536 + data[3] * 256 + data[4];
-                        short curValue = 0; curValue = (short)(data[5] * 256 + data[6]);
+                        short curValue = (short)(data[5] * 256 + data[6]);
                         DIn = data[7]; // debug data output
 
-                        joints[i].Position = (((posValue) - joints[i].GearZero) / (double)joints[i].GearScale);
+                        joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
                         joints[i].Current = currentScale * curValue;
                         joints[i].DIn = DIn;
                         flagWroteErrorOnce = false;
@@ -1456,10 +1448,10 @@ namespace Hardware
             id = joints[joint].messageID;
             data[0] = 1;
             data[1] = 0x0c;
-            data[2] = (byte)(10); // time in ticks
-            data[3] = (byte)(150); // force
-            data[4] = (byte)(100); // waiting time in msec
-            data[5] = (byte)(50); // value to test
+            data[2] = 10; // time in ticks
+            data[3] = 150; // force
+            data[4] = 100; // waiting time in msec
+            data[5] = 50; // value to test
             length = 6;
 
 
@@ -1511,8 +1503,7 @@ namespace Hardware
             short valueSpeed = (short)speed;
             data[5] = (byte)(valueSpeed & 0xff);
             data[4] = (byte)((valueSpeed >> 8) & 0xff);
-            short valueAcc;
-            valueAcc = (short)acc;
+            short valueAcc = (short)acc;
             data[7] = (byte)(valueAcc & 0xff);
             data[6] = (byte)((valueAcc >> 8) & 0xff);
             length = 8;
@@ -1977,11 +1968,10 @@ namespace Hardware
                     break;
                 case 97: // CalibOffset
                     data[1] = 97;
-                    int val = value;
-                    data[5] = (byte)(val & 0xff);
-                    data[4] = (byte)((val >> 8) & 0xff);
-                    data[3] = (byte)((val >> 16) & 0xff);
-                    data[2] = (byte)((val >> 24) & 0xff);
+                    data[5] = (byte)(value & 0xff);
+                    data[4] = (byte)((value >> 8) & 0xff);
+                    data[3] = (byte)((value >> 16) & 0xff);
+                    data[2] = (byte)((value >> 24) & 0xff);
                     length = 6;
                     str = "CalibOffset set to ";
                     break;
@@ -2017,7 +2007,7 @@ namespace Hardware
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "PosCtrl P set to " + (value2 / 1000.0).ToString(); ;
+                    str = "PosCtrl P set to " + (value2 / 1000.0).ToString();
                     break;
                 case 41:
                     data[1] = 65;
@@ -2025,7 +2015,7 @@ namespace Hardware
                     value2 = (int)(value * 10000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "PosCtrl I set to " + (value2 / 10000.0).ToString(); ;
+                    str = "PosCtrl I set to " + (value2 / 10000.0).ToString();
                     break;
                 case 42:
                     data[1] = 66;
@@ -2033,14 +2023,14 @@ namespace Hardware
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "PosCtrl D set to " + (value2 / 1000.0).ToString(); ;
+                    str = "PosCtrl D set to " + (value2 / 1000.0).ToString();
                     break;
                 case 43:
                     data[1] = 67;
                     if (value < 0 || value > 255) { log.Error("Invalid parameter: 0.0 > AWU > 255.0"); return; }
                     value2 = (int)value;
                     data[2] = (byte)(value2);
-                    str = "PosCtrl AntiWindUp set to " + value2.ToString(); ;
+                    str = "PosCtrl AntiWindUp set to " + value2.ToString();
                     break;
 
                 case 44:
@@ -2049,7 +2039,7 @@ namespace Hardware
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "VelCtrl P set to " + (value2 / 1000.0).ToString(); ;
+                    str = "VelCtrl P set to " + (value2 / 1000.0).ToString();
                     break;
                 case 45:
                     data[1] = 69;
@@ -2057,7 +2047,7 @@ namespace Hardware
                     value2 = (int)(value * 10000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "VelCtrl I set to " + (value2 / 10000.0).ToString(); ;
+                    str = "VelCtrl I set to " + (value2 / 10000.0).ToString();
                     break;
                 case 46:
                     data[1] = 70;
@@ -2065,14 +2055,14 @@ namespace Hardware
                     value2 = (int)(value * 1000.0);
                     data[2] = (byte)(value2 / 256);
                     data[3] = (byte)(value2 % 256);
-                    str = "VelCtrl D set to " + (value2 / 1000.0).ToString(); ;
+                    str = "VelCtrl D set to " + (value2 / 1000.0).ToString();
                     break;
                 case 47:
                     data[1] = 71;
                     if (value < 0 || value > 255) { log.Error("Invalid parameter: 0.0 > AWU > 255.0"); return; }
                     value2 = (int)value;
                     data[2] = (byte)(value2);
-                    str = "VelCtrl AntiWindUp set to " + value2.ToString(); ;
+                    str = "VelCtrl AntiWindUp set to " + value2.ToString();
                     break;
 
 
@@ -2171,8 +2161,8 @@ namespace Hardware
                 currentScaleSinus = data[1];
                 currentScaleRest = data[2];
                 CurrentScale = data[3];
-                flags = (int)(data[4] * 256 + data[5]);
-                SGThreshold = (int)(data[6] * 256 + data[7]);
+                flags = data[4] * 256 + data[5];
+                SGThreshold = data[6] * 256 + data[7];
                 if (SGThreshold > 63) SGThreshold = SGThreshold - 128;
                 log.DebugFormat("GetConfigStepper 0x62: currentScaleRest {0}, currentScale {1}, flags {2}, sgThreshold [3]", currentScaleRest, CurrentScale, flags, SGThreshold);
             }
@@ -2193,7 +2183,7 @@ namespace Hardware
             if (id == joints[joint].messageID + 1 && data[0] == 103)
             {
                 CurrentScaleStart = data[1];
-                velStartArea = (int)(256 * data[2] + data[3]);
+                velStartArea = 256 * data[2] + data[3];
                 log.DebugFormat("GetConfigStepper 0x67: currentScaleStart {0} velStartArea {1}", CurrentScaleStart, velStartArea);
             }
             else
@@ -2212,8 +2202,8 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 85)
             {
-                minSupply = (int)(256 * data[1] + data[2]);
-                maxTemp = (int)(256 * data[3] + data[4]);
+                minSupply = 256 * data[1] + data[2];
+                maxTemp = 256 * data[3] + data[4];
                 log.DebugFormat("GetConfigStepper 0x55: minSupply {0} maxTemp {1}", minSupply, maxTemp);
             }
             else
@@ -2393,7 +2383,7 @@ namespace Hardware
             wait(200);
 
             // ------------ Ref Speeds
-            int val = (int)refSearchDistance;
+            int val = refSearchDistance;
             data[0] = 2;
             data[1] = 134;
             data[2] = (byte)((val >> 24) & 0xff);
@@ -2426,7 +2416,7 @@ namespace Hardware
             wait(200);
             UnlockEEPROM(joint);
 
-            val = (int)sinusRefTics;
+            val = sinusRefTics;
             data[0] = 2;
             data[1] = 131;
             data[2] = (byte)((val >> 24) & 0xff);
@@ -2461,7 +2451,7 @@ namespace Hardware
 
             data[0] = 2;
             data[1] = 130;
-            val = (int)refOffset;
+            val = refOffset;
             data[2] = (byte)((val >> 24) & 0xff);
             data[3] = (byte)((val >> 16) & 0xff);
             data[4] = (byte)((val >> 8) & 0xff);
@@ -2631,10 +2621,10 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 81)
             {
-                P = 0.001 * (float)(data[1] * 256 + data[2]);
-                I = 0.0001 * (float)(data[3] * 256 + data[4]);
-                D = 0.001 * (float)(data[5] * 256 + data[6]);
-                AntiWindUp = (float)(data[7]);
+                P = 0.001 * (data[1] * 256 + data[2]);
+                I = 0.0001 * (data[3] * 256 + data[4]);
+                D = 0.001 * (data[5] * 256 + data[6]);
+                AntiWindUp = data[7];
                 log.DebugFormat("GetConfig PosCtrl: P {0}, I {1}, D {2}, AntiWindUp {3}", P, I, D, AntiWindUp);
                 return true;
             }
@@ -2661,10 +2651,10 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 82)
             {
-                P = 0.001 * (float)(data[1] * 256 + data[2]);
-                I = 0.0001 * (float)(data[3] * 256 + data[4]);
-                D = 0.001 * (float)(data[5] * 256 + data[6]);
-                AntiWindUp = (float)(data[7]);
+                P = 0.001 * (data[1] * 256 + data[2]);
+                I = 0.0001 * (data[3] * 256 + data[4]);
+                D = 0.001 * (data[5] * 256 + data[6]);
+                AntiWindUp = data[7];
                 log.DebugFormat("GetConfig VelCtrl: P {0}, I {1}, D {2}, AntiWindUp {3}", P, I, D, AntiWindUp);
                 return true;
             }
@@ -2780,7 +2770,7 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 85)
             {
-                maxTemp = (int)(256 * data[3] + data[4]);
+                maxTemp = 256 * data[3] + data[4];
                 log.DebugFormat("GetConfigTorque 0x55: maxTemp {0}", maxTemp);
             }
             else
@@ -2902,7 +2892,7 @@ namespace Hardware
             {
                 flagEnable = data[1];
                 flagLog = data[2];
-                offset = (int)(data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7]);
+                offset = data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7];
                 log.DebugFormat("Get AbsEnc Parameter: FlagEnable {0},FlagLog {1} Offset {2}, ", flagEnable, flagLog, offset);
 
                 values[3] = flagEnable;
@@ -2925,7 +2915,7 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 97)
             {
-                scale = (int)(data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7]);
+                scale = data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7];
                 log.DebugFormat("Get AbsEnc Parameter: Scale {0}, ", scale);
 
                 values[4] = scale;
@@ -2947,7 +2937,7 @@ namespace Hardware
             if (id == joints[joint].messageID + 1 && data[0] == 98)
             {
                 status = data[1];
-                posValue1 = (int)(data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7]);
+                posValue1 = data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7];
                 log.DebugFormat("Get AbsEnc Parameter: Status {0} PosAbsEnc {1}, ", status, posValue1);
 
                 values[2] = posValue1;
@@ -2968,7 +2958,7 @@ namespace Hardware
             hwInterface.GetLastMessage(++id, ref data, ref length, ref time);
             if (id == joints[joint].messageID + 1 && data[0] == 99)
             {
-                posValue2 = (int)(data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7]);
+                posValue2 = data[4] * 256 * 65536 + data[5] * 65536 + data[6] * 256 + data[7];
                 log.DebugFormat("Get AbsEnc Parameter: PosAbsEncRaw {0}, ", posValue2);
 
                 values[1] = posValue2;

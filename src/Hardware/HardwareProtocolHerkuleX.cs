@@ -185,7 +185,7 @@ namespace Hardware
                 //clear errors:
                 data[3] = joints[i].messageID;
                 GenCheckSum(ref data);
-                port.Write(data, 0, (int)11);
+                port.Write(data, 0, 11);
                 log.Info("Clear");
                 data[0] = 0xff;
                 data[1] = 0xff;
@@ -199,7 +199,7 @@ namespace Hardware
                 data[9] = 0x01;
                 data[3] = joints[i].messageID;
                 GenCheckSum(ref data);
-                port.Write(data, 0, (int)10);
+                port.Write(data, 0, 10);
             }
 
 
@@ -308,13 +308,13 @@ namespace Hardware
                     msb = (byte)(b / 256);
                     dataPosCtrl[3] = a;
                     //Goal position!
-                    dataPosCtrl[7] = (byte)lsb;
+                    dataPosCtrl[7] = lsb;
                     dataPosCtrl[8] = msb;
                     dataPosCtrl[9] = posmode;
                     dataPosCtrl[10] = a;
                     dataPosCtrl[11] = c;
                     GenCheckSum(ref dataPosCtrl);
-                    port.Write(dataPosCtrl, 0, (int)12);
+                    port.Write(dataPosCtrl, 0, 12);
                 }
             }
             catch (Exception e)
@@ -341,15 +341,8 @@ namespace Hardware
 
             checksum2 = (byte)~checksum1;
             checksum2 = (byte)(checksum2 & 0xFE);
-            byte rightChksum;
-            rightChksum = (byte)(checksum1);//lsb
-            data[5] = rightChksum;
-
-            checksum2 = (byte)(~rightChksum);
-            checksum2 = (byte)(checksum2 & 0xFE);
-            byte leftsChksum;
-            leftsChksum = (byte)(checksum2);//lsb
-            data[6] = leftsChksum;
+            data[5] = checksum1;
+            data[6] = checksum2;
         }
 
         public override void SetVelocity(double[] jointVelocities)
