@@ -214,7 +214,7 @@ namespace Hardware
             flagAllMotorsEnabled = false;
             flagStopTransmission = false;
 
-            string strAux = "PCANUSB";
+            string adapterType = "PCANUSB";
 
             // read robot paramaters
             XmlTextReader reader = null;
@@ -231,8 +231,8 @@ namespace Hardware
                     {
                         if (reader.Name == "BusConfiguration")
                         {
-                            strAux = reader.GetAttribute("Type");
-                            switch (strAux)
+                            adapterType = reader.GetAttribute("Type");
+                            switch (adapterType)
                             {
                                 case "PCANUSB":
                                     break;
@@ -276,7 +276,7 @@ namespace Hardware
                 }
                 reader.Close();
 
-                if (strAux == "PCANUSB")
+                if (adapterType == "PCANUSB")
                 {
                     SetInterfacePeakCAN();
                 }
@@ -636,33 +636,33 @@ namespace Hardware
                 lasttime = nowtime;
             }
 
-            double[] jointVelocities = new double[nrOfJoints];
+            double[] jointPositions = new double[nrOfJoints];
             for (int i = 0; i < nrOfJoints; i++)
             {
-                jointVelocities[i] = inputFilter[i].GetNewAverage(rs.axis[i]);
+                jointPositions[i] = inputFilter[i].GetNewAverage(rs.axis[i]);
             }
 
             try
             {
-                double a;
-                string OK;
+                double setPoint;
+                string longStatus;
                 int value;
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = jointVelocities[i];
+                    setPoint = jointPositions[i];
 
-                    if (flagAllMotorsEnabled == false) a = joints[i].Position;
+                    if (flagAllMotorsEnabled == false) setPoint = joints[i].Position;
 
-                    joints[i].SetPointPosition = a;
+                    joints[i].SetPointPosition = setPoint;
 
                     joints[i].Mode = 4;
                     id = joints[i].messageID;
 
                     data[0] = 0x14;
                     data[1] = 100; // scaling
-                    a = a * joints[i].GearScale + joints[i].GearZero;
-                    value = (int)a;
+                    setPoint = setPoint * joints[i].GearScale + joints[i].GearZero;
+                    value = (int)setPoint;
                     data[5] = (byte)(value & 0xff);
                     data[4] = (byte)((value >> 8) & 0xff);
                     data[3] = (byte)((value >> 16) & 0xff);
@@ -695,10 +695,10 @@ namespace Hardware
                         cntAbsEncLog = 0;
                     }
                 }
-                OK = "";
+                longStatus = "";
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    int posValue = 0, velValue = 0, currValue = 0;
+                    int posValue = 0, currValue = 0, velValue = 0;
                     Byte DIn = 0;
                     long lastTime = 0;
                     int lastLength = 0;
@@ -707,7 +707,7 @@ namespace Hardware
                     if (DateTime.Now.Ticks - lastTime < cycleTimeInTics)
                     {
                         joints[i].errorCode = data[0];
-                        DecodeErrorCode(joints[i].errorCode, ref OK, ref joints[i].status);
+                        DecodeErrorCode(joints[i].errorCode, ref longStatus, ref joints[i].status);
 
                         if (joints[i].errorCode == 0)
                         {
@@ -718,7 +718,7 @@ namespace Hardware
                             joints[i].motorEnabled = 0;
                         }
                         posValue = data[1] * 256 * 65536 + data[2] * 65536 + data[3] * 256 + data[4];
-                        velValue = data[6];
+                        currValue = data[6];
                         DIn = data[7]; // debug data output
 
                         joints[i].divValue = data[6];
@@ -726,8 +726,8 @@ namespace Hardware
                             joints[i].divValue -= 256;
 
                         joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
-                        joints[i].Current = (5.0 * velValue);
-                        joints[i].Velocity = currValue;
+                        joints[i].Current = (5.0 * currValue);
+                        joints[i].Velocity = velValue;
                         joints[i].DIn = DIn;
                         if (DIn > 0x7f) joints[i].flagCalibRequest = true;
                         else joints[i].flagCalibRequest = false;
@@ -802,33 +802,33 @@ namespace Hardware
 
             if (flagStopTransmission) return;
 
-            double[] jointVelocities = new double[nrOfJoints];
+            double[] jointPositions = new double[nrOfJoints];
             for (int i = 0; i < nrOfJoints; i++)
             {
-                jointVelocities[i] = inputFilter[i].GetNewAverage(rs.axis[i]);
+                jointPositions[i] = inputFilter[i].GetNewAverage(rs.axis[i]);
             }
 
             try
             {
-                double a;
-                string OK;
+                double setPoint;
+                string longStatus;
                 int value;
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = jointVelocities[i];
+                    setPoint = jointPositions[i];
 
-                    if (flagAllMotorsEnabled == false) a = joints[i].Position;
+                    if (flagAllMotorsEnabled == false) setPoint = joints[i].Position;
 
-                    joints[i].SetPointPosition = a;
+                    joints[i].SetPointPosition = setPoint;
 
                     joints[i].Mode = 4;
                     id = joints[i].messageID;
 
                     data[0] = 0x18;
                     data[1] = 100; // scaling
-                    a = a * joints[i].GearScale + joints[i].GearZero;
-                    value = (int)a;
+                    setPoint = setPoint * joints[i].GearScale + joints[i].GearZero;
+                    value = (int)setPoint;
                     data[5] = (byte)(value & 0xff);
                     data[4] = (byte)((value >> 8) & 0xff);
                     data[3] = (byte)((value >> 16) & 0xff);
@@ -861,7 +861,7 @@ namespace Hardware
                         cntAbsEncLog = 0;
                     }
                 }
-                OK = "";
+                longStatus = "";
                 for (int i = 0; i < nrOfJoints; i++)
                 {
                     int posValue = 0;
@@ -874,7 +874,7 @@ namespace Hardware
                     if (DateTime.Now.Ticks - lastTime < cycleTimeInTics)
                     {
                         joints[i].errorCode = data[0];
-                        DecodeErrorCode(joints[i].errorCode, ref OK, ref joints[i].status);
+                        DecodeErrorCode(joints[i].errorCode, ref longStatus, ref joints[i].status);
 
                         if (joints[i].errorCode == 0)
                         {
@@ -1068,28 +1068,28 @@ namespace Hardware
 
             try
             {
-                double a, op;
-                string OK;
+                double setPoint, op;
+                string longStatus;
                 int value;
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = jointVelocities[i];
-                    if (a > 125)
+                    setPoint = jointVelocities[i];
+                    if (setPoint > 125)
                     {
-                        a = 125;
+                        setPoint = 125;
                     }
-                    if (a < -125)
+                    if (setPoint < -125)
                     {
-                        a = -125;
+                        setPoint = -125;
                     }
 
                     if (joints[i].GearScale < 0.0)
-                        a = a * -1.0;
+                        setPoint = setPoint * -1.0;
 
-                    if (flagAllMotorsEnabled == false) a = 0;
+                    if (flagAllMotorsEnabled == false) setPoint = 0;
 
-                    joints[i].SetPointVelocity = a;
+                    joints[i].SetPointVelocity = setPoint;
 
                     joints[i].Mode = 2;
                     id = joints[i].messageID;
@@ -1108,10 +1108,10 @@ namespace Hardware
                 }
 
                 wait(10);
-                OK = "";
+                longStatus = "";
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    int posValue = 0, velValue = 0, currValue = 0;
+                    int posValue = 0, currValue = 0, velValue = 0;
                     Byte DIn = 0;
                     long lastTime = 0;
                     int lastLength = 0;
@@ -1120,7 +1120,7 @@ namespace Hardware
                     if (DateTime.Now.Ticks - lastTime < cycleTimeInTics)
                     {
                         joints[i].errorCode = data[0];
-                        DecodeErrorCode(joints[i].errorCode, ref OK, ref joints[i].status);
+                        DecodeErrorCode(joints[i].errorCode, ref longStatus, ref joints[i].status);
 
 
                         if (joints[i].errorCode == 0)
@@ -1133,12 +1133,12 @@ namespace Hardware
                         }
 
                         posValue = data[1] * 256 * 65536 + data[2] * 65536 + data[3] * 256 + data[4];
-                        velValue = data[6];
+                        currValue = data[6];
                         DIn = data[7]; // debug data output
 
                         joints[i].Position = (((posValue) - joints[i].GearZero) / joints[i].GearScale);
-                        joints[i].Current = (80 + 17 * velValue);
-                        joints[i].Velocity = currValue;
+                        joints[i].Current = (80 + 17 * currValue);
+                        joints[i].Velocity = velValue;
                         posLast = joints[i].Position;
                         joints[i].DIn = DIn;
                         if (DIn > 0x7f) joints[i].flagCalibRequest = true;
@@ -1215,21 +1215,21 @@ namespace Hardware
 
             try
             {
-                double a;
-                string OK;
+                double setPoint;
+                string longStatus;
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = 2.0 * jointTorques[i];
-                    if (a > 1000) a = 1000;
-                    if (a < -1000) a = -1000;
+                    setPoint = 2.0 * jointTorques[i];
+                    if (setPoint > 1000) setPoint = 1000;
+                    if (setPoint < -1000) setPoint = -1000;
 
-                    if (flagAllMotorsEnabled == false) a = 0;
+                    if (flagAllMotorsEnabled == false) setPoint = 0;
 
                     id = joints[i].messageID;
 
                     data[0] = 0x16;
-                    short svalue = (short)(a);
+                    short svalue = (short)(setPoint);
                     data[2] = (byte)(svalue & 0xff);
                     data[1] = (byte)((svalue >> 8) & 0xff);
                     timeStamp = (timeStamp + 1) % 100;
@@ -1240,7 +1240,7 @@ namespace Hardware
                     wait(2);
                 }
 
-                OK = "";
+                longStatus = "";
                 for (int i = 0; i < nrOfJoints; i++)
                 {
                     int posValue = 0; Byte DIn = 0;
@@ -1251,7 +1251,7 @@ namespace Hardware
                     if (DateTime.Now.Ticks - lastTime < cycleTimeInTics)
                     {
                         joints[i].errorCode = data[0];
-                        DecodeErrorCode(joints[i].errorCode, ref OK, ref joints[i].status);
+                        DecodeErrorCode(joints[i].errorCode, ref longStatus, ref joints[i].status);
 
                         if (joints[i].errorCode == 0)
                         {
@@ -1318,21 +1318,21 @@ namespace Hardware
 
             try
             {
-                double a;
-                string OK;
+                double setPoint;
+                string longStatus;
 
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    a = jointPWM[i];
-                    if (a > 1000) a = 1000;
-                    if (a < -1000) a = -1000;
+                    setPoint = jointPWM[i];
+                    if (setPoint > 1000) setPoint = 1000;
+                    if (setPoint < -1000) setPoint = -1000;
 
-                    if (flagAllMotorsEnabled == false) a = 0;
+                    if (flagAllMotorsEnabled == false) setPoint = 0;
 
                     id = joints[i].messageID;
 
                     data[0] = 0x17;
-                    short svalue = (short)(a);
+                    short svalue = (short)(setPoint);
                     data[2] = (byte)(svalue & 0xff);
                     data[1] = (byte)((svalue >> 8) & 0xff);
                     timeStamp = (timeStamp + 1) % 100;
@@ -1343,7 +1343,7 @@ namespace Hardware
                     wait(2);
                 }
 
-                OK = "";
+                longStatus = "";
                 for (int i = 0; i < nrOfJoints; i++)
                 {
                     int posValue = 0; Byte DIn = 0;
@@ -1354,7 +1354,7 @@ namespace Hardware
                     if (DateTime.Now.Ticks - lastTime < cycleTimeInTics)
                     {
                         joints[i].errorCode = data[0];
-                        DecodeErrorCode(joints[i].errorCode, ref OK, ref joints[i].status);
+                        DecodeErrorCode(joints[i].errorCode, ref longStatus, ref joints[i].status);
 
                         if (joints[i].errorCode == 0)
                         {

@@ -35,7 +35,7 @@ namespace Hardware
         byte[] data = new byte[8];
         long time;
 
-        bool flagStopTransmittsion;
+        bool flagStopTransmission;
         bool flagWroteErrorOnce;
         bool flagWroteErrorLagOnce;
 
@@ -53,7 +53,7 @@ namespace Hardware
             RobotType = type;
             nrOfJoints = 1;
             flagAllMotorsEnabled = false;
-            flagStopTransmittsion = false;
+            flagStopTransmission = false;
             //default values
             string communication = "HerkuleX";
             joints = new jointData[1];
@@ -269,7 +269,7 @@ namespace Hardware
             {
                 return; // exit if not connected
             }
-            if (flagStopTransmittsion)
+            if (flagStopTransmission)
             {
                 return; // will not send holding commands
             }
@@ -281,38 +281,38 @@ namespace Hardware
             try
             {
 
-                byte a;
-                int b;
-                double d;
+                byte servoID;
+                int goalPosition;
+                double setPoint;
 
-                d = 0;
+                setPoint = 0;
                 for (int i = 0; i < nrOfJoints; i++)
                 {
-                    d = axis[i];
+                    setPoint = axis[i];
                     if (!flagAllMotorsEnabled)
                     {
-                        d = joints[i].Position;
+                        setPoint = joints[i].Position;
                     }
-                    joints[i].SetPointPosition = d;
+                    joints[i].SetPointPosition = setPoint;
 
-                    a = joints[i].messageID;
-                    b = (int)(512 + 20 * d);
+                    servoID = joints[i].messageID;
+                    goalPosition = (int)(512 + 20 * setPoint);
                     byte[] dataPosCtrl = { 0xff, 0xff, 0x0c, 0xfd, 0x05, 0x32, 0xcc, 0x00, 0x02, 0x04, 0xfd, 0x3c };
 
-                    byte c = 0x30;
+                    byte playTime = 0x30;
                     byte posmode = 0x04;
 
                     byte lsb;
                     byte msb;
-                    lsb = (byte)b;
-                    msb = (byte)(b / 256);
-                    dataPosCtrl[3] = a;
+                    lsb = (byte)goalPosition;
+                    msb = (byte)(goalPosition / 256);
+                    dataPosCtrl[3] = servoID;
                     //Goal position!
                     dataPosCtrl[7] = lsb;
                     dataPosCtrl[8] = msb;
                     dataPosCtrl[9] = posmode;
-                    dataPosCtrl[10] = a;
-                    dataPosCtrl[11] = c;
+                    dataPosCtrl[10] = servoID;
+                    dataPosCtrl[11] = playTime;
                     GenCheckSum(ref dataPosCtrl);
                     port.Write(dataPosCtrl, 0, 12);
                 }
@@ -330,9 +330,9 @@ namespace Hardware
             byte checksum2;
             checksum1 = (byte)(data[2] ^ data[3]);
             checksum1 = (byte)(checksum1 ^ data[4]);
-            int ms = data[2];
-            ms -= 0x07;
-            for (int i = 0; i < ms; i++)
+            int dataLength = data[2];
+            dataLength -= 0x07;
+            for (int i = 0; i < dataLength; i++)
             {
                 checksum1 = (byte)(checksum1 ^ data[7 + i]);
             }
