@@ -233,29 +233,29 @@ namespace DataTypes
             // Local float constant, separate from the class-level double one, so the whole
             // calculation stays in float.
             float deg2rad = 0.017453292f;
-            float aa = A * deg2rad;
+            float a = A * deg2rad;
             float b = B * deg2rad;
-            float cc = C * deg2rad;
+            float c = C * deg2rad;
 
-            float sa = (float)Math.Sin(aa);
-            float ca = (float)Math.Cos(aa);
+            float sa = (float)Math.Sin(a);
+            float ca = (float)Math.Cos(a);
             float sb = (float)Math.Sin(b);
             float cb = (float)Math.Cos(b);
-            float sc = (float)Math.Sin(cc);
-            float cg = (float)Math.Cos(cc);
+            float sc = (float)Math.Sin(c);
+            float cc = (float)Math.Cos(c);
 
             // Entries equal Rz(A) times Ry(B) times Rx(C) in the upper 3x3 only; translation and
             // row 3 are untouched. For example A = 90, B = C = 0 gives row 0 = (0, -1, 0) and row
             // 1 = (1, 0, 0).
             this[0, 0] = (ca * cb);
-            this[0, 1] = (ca * sb * sc - sa * cg);
-            this[0, 2] = (ca * sb * cg + sa * sc);
+            this[0, 1] = (ca * sb * sc - sa * cc);
+            this[0, 2] = (ca * sb * cc + sa * sc);
             this[1, 0] = (sa * cb);
-            this[1, 1] = (sa * sb * sc + ca * cg);
-            this[1, 2] = (sa * sb * cg - ca * sc);
+            this[1, 1] = (sa * sb * sc + ca * cc);
+            this[1, 2] = (sa * sb * cc - ca * sc);
             this[2, 0] = (-sb);
             this[2, 1] = (cb * sc);
-            this[2, 2] = (cb * cg);
+            this[2, 2] = (cb * cc);
         }
 
         /// <summary>
@@ -268,15 +268,15 @@ namespace DataTypes
             double eps = 0.001;
             // atan2 of -r20 over the length of (r00, r10) yields B in radians; for the identity it
             // gives atan2(0, 1) = 0.
-            double batemp = Math.Atan2(-this[2, 0], Math.Sqrt(this[0, 0] * this[0, 0] + this[1, 0] * this[1, 0]));
+            beta = Math.Atan2(-this[2, 0], Math.Sqrt(this[0, 0] * this[0, 0] + this[1, 0] * this[1, 0]));
             // Within 0.001 rad of plus or minus 90 degrees, A and C cannot be told apart, so A is
             // fixed at 0 and all of the rotation about the vertical goes into C.
-            if (Math.Abs(batemp - (Math.PI / 2)) < eps)
+            if (Math.Abs(beta - (Math.PI / 2)) < eps)
             {
                 alpha = 0;
                 gamma = Math.Atan2(this[0, 1], this[1, 1]);
             }
-            else if (Math.Abs(batemp + (Math.PI / 2)) < eps)
+            else if (Math.Abs(beta + (Math.PI / 2)) < eps)
             {
                 alpha = 0;
                 gamma = -Math.Atan2(this[0, 1], this[1, 1]);
@@ -285,18 +285,18 @@ namespace DataTypes
             {
                 // cos(B) is positive here, so dividing both atan2 arguments by it keeps the
                 // quadrant. For the A = 90 example, atan2(1, 0) gives A = 90 degrees.
-                double tempCos = Math.Cos(batemp);
+                double tempCos = Math.Cos(beta);
                 alpha = (Math.Atan2(this[1, 0] / tempCos, this[0, 0] / tempCos));
                 gamma = (Math.Atan2(this[2, 1] / tempCos, this[2, 2] / tempCos));
             }
             // aa, bb, cc temporarily (must be radian before with Arctan2)
             alpha *= rad2deg;
             // The ref outputs are assigned only after all three angles are finished.
-            batemp *= rad2deg;    // careful not to use B in here, because if is as reference!
+            beta *= rad2deg;    // careful not to use B in here, because if is as reference!
             gamma *= rad2deg;
 
             A = (float)alpha;
-            B = (float)batemp;
+            B = (float)beta;
             C = (float)gamma;
         }
 
@@ -460,8 +460,8 @@ namespace DataTypes
 
             // The value is clamped to -1..1 beforehand so rounding cannot give Acos an argument
             // outside its domain.
-            double cosAngle = Math.Acos(arg);
-            angle = cosAngle * rad2deg;
+            double angleRad = Math.Acos(arg);
+            angle = angleRad * rad2deg;
 
             // The threshold is in degrees; below it the matrix is treated as no rotation.
             if (Math.Abs(angle) > 0.00001)
@@ -473,7 +473,7 @@ namespace DataTypes
 
                 // For the z example the raw z component is 1 - (-1) = 2, divided by 2 sin(90)
                 // gives the unit axis (0, 0, 1).
-                axis = axis / (2 * Math.Sin(cosAngle));
+                axis = axis / (2 * Math.Sin(angleRad));
             }
             else
             {
